@@ -629,8 +629,7 @@ namespace PRIRORA.NetworkClientManagerLib
 
         public override string ToString()
         {
-            // No separator is added before "State=", so it directly follows the address text.
-            return base.ToString() + "State=" + (((IClientChannel)m_client)?.State.ToString() ?? "Null Client");
+            return base.ToString() + " State=" + (((IClientChannel)m_client)?.State.ToString() ?? "Null Client");
         }
     }
 }

@@ -20,12 +20,12 @@ namespace PRIRORA.NetworkClientManagerLib.Tests
                     var watch = Stopwatch.StartNew();
                     Assert.True(client.ConnectedOk);
                     Assert.True(service.Received.TryTake(out var initial, 5000));
-                    Assert.Equal("Initial keep alive from " + typeof(ICalculator) + " (on " +
+                    Assert.Equal("KeepAlive: Initial keep alive from " + typeof(ICalculator) + " (on " +
                                  Singleton<HostNetworkInfo>.Instance.GetMainOrLoopbackIpAddress() + ")", initial);
                     Assert.Equal(42, client.Client.Add(40, 2));
 
                     Assert.True(service.Received.TryTake(out var periodic, 15000));
-                    Assert.StartsWith("Keep alive from " + typeof(ICalculator), periodic);
+                    Assert.StartsWith("KeepAlive: Keep alive from " + typeof(ICalculator), periodic);
                     Assert.InRange(watch.Elapsed.TotalSeconds, 9, 13);
                 }
             }

@@ -13,17 +13,28 @@ namespace PRIRORA.NetworkClientManagerLib.Tests
         int Add(int a, int b);
     }
 
+    [ServiceContract(SessionMode = SessionMode.Required, CallbackContract = typeof(IKeepAlive))]
+    public interface IDuplexCalculator : IKeepAlive
+    {
+        [OperationContract]
+        int Add(int a, int b);
+    }
+
     /// <summary>
-    /// The service the clients talk to; it records every keep-alive message it receives.
+    /// The service the clients talk to; it records each keep-alive as "operation: message".
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class CalculatorService : KeepAliveService, ICalculator
+    public class CalculatorService : KeepAliveService, ICalculator, IDuplexCalculator
     {
         public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
 
         public CalculatorService()
         {
-            KeepAliveReceived += (sender, args) => Received.Add(args.KeepAliveMessage);
+            KeepAliveReceived += (sender, args) =>
+            {
+                var action = OperationContext.Current.IncomingMessageHeaders.Action;
+                Received.Add(action.Substring(action.LastIndexOf('/') + 1) + ": " + args.KeepAliveMessage);
+            };
         }
 
         public int Add(int a, int b) => a + b;

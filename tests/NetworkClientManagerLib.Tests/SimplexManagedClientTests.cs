@@ -15,9 +15,9 @@ namespace PRIRORA.NetworkClientManagerLib.Tests
             var host = TestHosts.Start<ICalculator>(service, 45101);
             try
             {
+                var watch = Stopwatch.StartNew();
                 using (var client = new SimplexManagedClient<ICalculator>(TestHosts.Address(45101), true))
                 {
-                    var watch = Stopwatch.StartNew();
                     Assert.True(client.ConnectedOk);
                     Assert.True(service.Received.TryTake(out var initial, 5000));
                     Assert.Equal("KeepAlive: Initial keep alive from " + typeof(ICalculator) + " (on " +
@@ -26,7 +26,7 @@ namespace PRIRORA.NetworkClientManagerLib.Tests
 
                     Assert.True(service.Received.TryTake(out var periodic, 15000));
                     Assert.StartsWith("KeepAlive: Keep alive from " + typeof(ICalculator), periodic);
-                    Assert.InRange(watch.Elapsed.TotalSeconds, 9, 13);
+                    Assert.InRange(watch.Elapsed.TotalSeconds, 10, 14);
                 }
             }
             finally

@@ -470,12 +470,13 @@ namespace PRIRORA.NetworkClientManagerLib
                             {
                                 // The handlers are still unhooked, so a channel that closed
                                 // without our event running does not keep a reference to this
-                                // instance.
+                                // instance, and the factory is aborted so that it is not left open.
                                 Trace.TraceEvent(TraceEventType.Error, 0, "Close: Client was already closed!");
 
                                 // Should not be here, but if we are closed, remove our event handler.
                                 clientChannel.Closed -= OnClosedOrFaulted;
                                 clientChannel.Faulted -= OnClosedOrFaulted;
+                                AbortClientChannelFactory();
                             }
                         }
                     }

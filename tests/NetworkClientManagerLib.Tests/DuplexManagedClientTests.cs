@@ -53,6 +53,7 @@ namespace PRIRORA.NetworkClientManagerLib.Tests
                     var before = serializers;
                     Assert.Equal(42, client.Client.Add(40, 2));
                     Assert.True(serializers > before);
+                    Assert.Contains("Use one-way keep-alive False", TestHosts.Console(() => client.Show("")));
 
                     Task.Run(() => callback.OneWayKeepAlive("Keep alive from the service"));
                     Assert.True(handled.Wait(5000));

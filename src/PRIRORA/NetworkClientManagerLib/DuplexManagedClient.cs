@@ -219,7 +219,8 @@ namespace PRIRORA.NetworkClientManagerLib
                                                         keepAliveReceivedEventArgs.KeepAliveMessage + 
                                                         "\" received from " + keepAliveReceivedEventArgs.SenderIpAddress);
             // Environment.TickCount is milliseconds since boot as an int, and it wraps to negative
-            // after about 24.9 days. UseOneWayKeepAlive compares against this value.
+            // after about 24.9 days. UseOneWayKeepAlive takes the time since this value as an
+            // unsigned difference, which holds across the wrap; 0 means none received yet.
             m_lastKeepAliveReceivedTicks = Environment.TickCount;
         }
 
@@ -291,7 +292,8 @@ namespace PRIRORA.NetworkClientManagerLib
 
         /// <inheritdoc />
         protected override bool UseOneWayKeepAlive() 
-            => m_lastKeepAliveReceivedTicks + KeepAliveTimeFrameMs > Environment.TickCount;
+            => m_lastKeepAliveReceivedTicks != 0
+               && (uint)(Environment.TickCount - m_lastKeepAliveReceivedTicks) < KeepAliveTimeFrameMs;
 
         #endregion
 

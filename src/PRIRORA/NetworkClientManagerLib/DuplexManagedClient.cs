@@ -61,8 +61,8 @@ namespace PRIRORA.NetworkClientManagerLib
         ///     This is the <see cref="Uri" /> that contains the stack object destination.
         /// </param>
         /// <param name="behaviorReplacer">
-        ///     This is an optional <see cref="IEndpointBehavior" /> that we replace our serializer
-        ///     <see cref="IOperationBehavior" /> with.
+        ///     This is an optional <see cref="OperationBehaviorReplacer" /> that replaces our serializer
+        ///     <see cref="IOperationBehavior" />s.
         /// </param>
         /// <param name="bindings">
         ///     This is an enumeration of <see cref="Binding" />s to choose from.  The

@@ -137,7 +137,7 @@ namespace PRIRORA.NetworkClientManagerLib
         /// </summary>
         public override string ToString()
         {
-            return "#" + m_number + " " + "Addr=" + m_address;
+            return "#" + m_number + " Addr=" + m_address;
         }
 
         #endregion
